@@ -15,7 +15,8 @@ public sealed class AuthorityHost : IDisposable {
   readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 64 * 1024 * 1024 };
   readonly object gate = new object();
   bool stopped;
-  NamedPipeServerStream waiting;
+  // The waiting pipe and the connected ones: under Mono they all hold the pipe's socket open.
+  readonly List<NamedPipeServerStream> pipes = new List<NamedPipeServerStream>();
   public AuthorityHost(string root, string exe, string sid, string name) {
     file = Path.Combine(root, "authority.json");
     this.name = name;
@@ -33,31 +34,36 @@ public sealed class AuthorityHost : IDisposable {
   }
   public void Listen() {
     NamedPipeServerStream first = Open();
+    lock (pipes) pipes.Add(first);
     new Thread(() => Serve(first)) { IsBackground = true }.Start();
   }
   void Serve(NamedPipeServerStream pipe) {
-    try {
-      while (true) {
-        lock (this) { if (stopped) break; waiting = pipe; }
+    do {
+      try {
         pipe.WaitForConnection();
         NamedPipeServerStream connected = pipe;
         new Thread(() => Answer(connected)) { IsBackground = true }.Start();
-        pipe = Open();
-      }
-    } catch { }
-    pipe.Dispose();
+      } catch { Close(pipe); }
+    } while ((pipe = Next()) != null);
+  }
+  // The next pipe to wait on, made under the lock so that none appears after Dispose.
+  NamedPipeServerStream Next() {
+    lock (pipes) {
+      if (stopped) return null;
+      try { NamedPipeServerStream pipe = Open(); pipes.Add(pipe); return pipe; } catch { return null; }
+    }
   }
   void Answer(NamedPipeServerStream pipe) {
     // One JSON request a line, one reply line each, flushed so the client can read it at once.
     try {
-      using (pipe) {
-        StreamReader reader = new StreamReader(pipe);
-        StreamWriter writer = new StreamWriter(pipe);
-        string line;
-        while ((line = reader.ReadLine()) != null) { writer.WriteLine(Call(line)); writer.Flush(); }
-      }
+      StreamReader reader = new StreamReader(pipe);
+      StreamWriter writer = new StreamWriter(pipe);
+      string line;
+      while ((line = reader.ReadLine()) != null) { writer.WriteLine(Call(line)); writer.Flush(); }
     } catch { }
+    Close(pipe);
   }
+  void Close(NamedPipeServerStream pipe) { pipe.Dispose(); lock (pipes) pipes.Remove(pipe); }
   // The service's timer and pipe clients call this at the same time, so each call holds the gate.
   public string Call(string request) {
     lock (gate) {
@@ -79,7 +85,7 @@ public sealed class AuthorityHost : IDisposable {
       } catch (Exception e) { return json.Serialize(new Dictionary<string, object> { { "ok", false }, { "error", e.Message } }); }
     }
   }
-  public void Dispose() { lock (this) { stopped = true; if (waiting != null) waiting.Dispose(); } }
+  public void Dispose() { lock (pipes) { stopped = true; foreach (NamedPipeServerStream pipe in pipes) pipe.Dispose(); } }
   // Guard.exe --rpc: the desktop app, as its user, talks to the authority through this process.
   public static int Client() {
     try {
