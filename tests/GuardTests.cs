@@ -160,4 +160,13 @@ public class ServiceTests : IDisposable {
     File.WriteAllText(authority, "{broken");
     Await(x => x.error.StartsWith("保护验证暂不可用"));
   }
+
+  [Fact]
+  public void KeepsProtocolFourAfterTheAuthorityVanished() {
+    string file = Path.Combine(root, "state.json");
+    StateStore.Write(file, new State { profile = profile, protocolVersion = 4 }, false);
+    service.StartService();
+    Assert.Equal(4, Await(x => x.heartbeat > 0).protocolVersion);
+    Assert.Contains("repair", Run.Guard("", "--can-uninstall", file, profile).error);
+  }
 }

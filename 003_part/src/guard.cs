@@ -51,7 +51,9 @@ public class GuardService : ServiceBase {
     // state.
     state.autoEnable = false;
     if (File.Exists(Path.Combine(root, "authority.json"))) { authority = new AuthorityHost(root, manifest.exe, manifest.sid, "ValvanixAuthority"); authority.Listen(); }
-    state.protocolVersion = authority == null ? 3 : 4;
+    // A state once written under protocol 4 keeps it, so --can-uninstall still sees that the
+    // authority file vanished.
+    state.protocolVersion = authority == null ? Math.Max(state.protocolVersion, 3) : 4;
     state.profile = manifest.profile;
     state.serviceStartedAt = Now();
     timer = new Timer(_ => Tick(), null, 0, 2000);
