@@ -9,7 +9,7 @@ internal class DesktopProbe {
     /// </summary>
     [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown),
      Guid("A5CD92FF-29BE-454C-8D04-D82879FB3F1B")]
-    private interface IDesktop {
+    private interface IVirtualDesktopManager {
         [MethodImpl(MethodImplOptions.PreserveSig)]
         int IsWindowOnCurrentVirtualDesktop(IntPtr h, out bool current);
         [MethodImpl(MethodImplOptions.PreserveSig)]
@@ -22,7 +22,7 @@ internal class DesktopProbe {
     static void Main() {
         try {
             var type = Type.GetTypeFromCLSID(new Guid("AA509086-5CA9-4C25-8F95-589D3C07B48A"));
-            var d = (IDesktop)Activator.CreateInstance(type);
+            var manager = (IVirtualDesktopManager)Activator.CreateInstance(type);
             string line;
             while ((line = Console.ReadLine()) != null) {
                 var parts = new List<string>();
@@ -32,7 +32,7 @@ internal class DesktopProbe {
                     // Handles that don't parse or whose call returns nonzero are dropped, so an
                     // output line may be shorter or empty.
                     if (long.TryParse(raw, out v) &&
-                        d.IsWindowOnCurrentVirtualDesktop(new IntPtr(v), out cur) == 0)
+                        manager.IsWindowOnCurrentVirtualDesktop(new IntPtr(v), out cur) == 0)
                         parts.Add(raw + ":" + (cur ? "1" : "0"));
                 }
                 Console.WriteLine(string.Join(",", parts.ToArray()));
