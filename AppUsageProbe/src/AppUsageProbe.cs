@@ -121,9 +121,9 @@ internal class AppUsageProbe {
             // reused pid gets a different start time and is reported as unknown.
             if (!GetProcessTimes(process, out started, out exited, out kernel, out user) || started != created)
                 return UnknownJava;
-            using (ManagementObject process_info = new ManagementObject(
+            using (ManagementObject processInfo = new ManagementObject(
                     "Win32_Process.Handle=\"" + pid.ToString(CultureInfo.InvariantCulture) + "\""))
-                return IdentifyJava(process_info["CommandLine"] as string);
+                return IdentifyJava(processInfo["CommandLine"] as string);
         } catch {
             return UnknownJava;
         } finally { CloseHandle(process); }
@@ -186,10 +186,10 @@ internal class AppUsageProbe {
             if (process == "explorer.exe") {
                 StringBuilder cls = new StringBuilder(64);
                 if (GetClassName(window, cls, cls.Capacity) > 0) {
-                    string w = cls.ToString();
+                    string className = cls.ToString();
                     // These explorer classes belong to the desktop and taskbars, not to an
                     // application window.
-                    if (w == "Progman" || w == "WorkerW" || w == "Shell_TrayWnd" || w == "Shell_SecondaryTrayWnd")
+                    if (className == "Progman" || className == "WorkerW" || className == "Shell_TrayWnd" || className == "Shell_SecondaryTrayWnd")
                         return "?";
                 }
             }

@@ -80,9 +80,9 @@ public class GuardService : ServiceBase {
           Dictionary<string, object> reply = json.Deserialize<Dictionary<string, object>>(authority.Call("{\"action\":\"tick\"}"));
           if (!Convert.ToBoolean(reply["ok"])) throw new Exception(Convert.ToString(reply["error"]));
           Dictionary<string, object> value = (Dictionary<string, object>)reply["value"];
-          Dictionary<string, object> g = (Dictionary<string, object>)value["guard"];
-          state.current = json.Deserialize<Plan>(json.Serialize(g["current"]));
-          state.pending = g.ContainsKey("pending") && g["pending"] != null ? json.Deserialize<Pending>(json.Serialize(g["pending"])) : null;
+          Dictionary<string, object> guard = (Dictionary<string, object>)value["guard"];
+          state.current = json.Deserialize<Plan>(json.Serialize(guard["current"]));
+          state.pending = guard.ContainsKey("pending") && guard["pending"] != null ? json.Deserialize<Pending>(json.Serialize(guard["pending"])) : null;
           // With an authority host, the plan and the pending change come only from its reply, and
           // the local request file is not read. If the call fails, exitUntil resets to 0, so
           // recovery launches are not suppressed.
@@ -95,7 +95,7 @@ public class GuardService : ServiceBase {
           FileInfo f = new FileInfo(request);
           if (f.Length > 4 * 1024 * 1024) throw new Exception("Plan too large");
           string bytes = File.ReadAllText(request);
-          using (var h = SHA256.Create()) bytesHash = Convert.ToBase64String(h.ComputeHash(Encoding.UTF8.GetBytes(bytes)));
+          using (var sha = SHA256.Create()) bytesHash = Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(bytes)));
           // The raw file bytes are hashed, not the parsed plan, so any edit counts as a new
           // request. A file that matches the accepted or pending fingerprint is not resubmitted
           // every two seconds.
@@ -210,20 +210,20 @@ public class GuardService : ServiceBase {
       if (StateStore.Load(file, dir).accepted != "interrupted-replace") throw new Exception("Interrupted replacement recovery failed");
     } finally { Directory.Delete(dir, true); }
     long now = 10000000;
-    State v = new State();
+    State scheduled = new State();
     Plan plan = new Plan { settings = new Settings { enabled = true, leadMinutes = 1, changeDelayMinutes = 2 }, windows = new[] { new Window { protect = now + 60000, start = now + 120000, end = now + 180000, wake = now + 240000 } }, nightConfig = new object(), validUntil = now + 86400000 };
-    Policy.Submit(v, plan, "one", now);
-    if (Policy.Active(v.current, now) != null) throw new Exception("Early lock");
-    if (Policy.Active(v.current, now + 60000) == null) throw new Exception("No pre-lock");
+    Policy.Submit(scheduled, plan, "one", now);
+    if (Policy.Active(scheduled.current, now) != null) throw new Exception("Early lock");
+    if (Policy.Active(scheduled.current, now + 60000) == null) throw new Exception("No pre-lock");
     // Recovery is needed only inside the window, with the app not running, and outside the retry
     // throttle. That is false before protect and at wake.
-    if (!Policy.NeedsRecovery(v.current, now + 60000, false, 0) || Policy.NeedsRecovery(v.current, now + 60000, true, 0) || Policy.NeedsRecovery(v.current, now, false, 0) || Policy.NeedsRecovery(v.current, now + 240000, false, 0) || Policy.NeedsRecovery(v.current, now + 60000, false, now + 59000)) throw new Exception("Recovery gate");
-    Policy.Submit(v, new Plan(), "two", now + 60000);
+    if (!Policy.NeedsRecovery(scheduled.current, now + 60000, false, 0) || Policy.NeedsRecovery(scheduled.current, now + 60000, true, 0) || Policy.NeedsRecovery(scheduled.current, now, false, 0) || Policy.NeedsRecovery(scheduled.current, now + 240000, false, 0) || Policy.NeedsRecovery(scheduled.current, now + 60000, false, now + 59000)) throw new Exception("Recovery gate");
+    Policy.Submit(scheduled, new Plan(), "two", now + 60000);
     // Weakening the plan during the window is not immediate. It is delayed until the window end
     // (now+180000, changeDelayMinutes applied on top of the old policy).
-    if (!v.current.settings.enabled || v.pending.at != now + 180000) throw new Exception("Missing old-policy delay");
-    Policy.Tick(v, now + 180000);
-    if (v.current.settings.enabled || v.pending != null) throw new Exception("Delayed change not applied");
+    if (!scheduled.current.settings.enabled || scheduled.pending.at != now + 180000) throw new Exception("Missing old-policy delay");
+    Policy.Tick(scheduled, now + 180000);
+    if (scheduled.current.settings.enabled || scheduled.pending != null) throw new Exception("Delayed change not applied");
     State night = new State();
     Policy.Submit(night, plan, "initial", now);
     Plan nightOnly = new Plan { nightOnly = true, settings = plan.settings, nightConfig = "revised tonight", windows = plan.windows, validUntil = plan.validUntil };
@@ -259,16 +259,16 @@ public class GuardService : ServiceBase {
     Plan custom = new Plan { settings = new Settings { enabled = true, scope = "custom", editFrom = "09:00", editUntil = "18:00" } };
     // Local time is used because the custom edit hours are wall-clock times. Each minute of the
     // day is converted to epoch ms to test both boundaries.
-    DateTime d = new DateTime(2026, 11, 6, 0, 0, 0, DateTimeKind.Local);
+    DateTime day = new DateTime(2026, 11, 6, 0, 0, 0, DateTimeKind.Local);
     DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
     for (int m = 0; m < 1440; m++) {
-      long at = (long)(d.AddMinutes(m).ToUniversalTime() - epoch).TotalMilliseconds;
+      long at = (long)(day.AddMinutes(m).ToUniversalTime() - epoch).TotalMilliseconds;
       bool editable = m >= 540 && m < 1080;
       if ((Policy.Active(custom, at) == null) != editable) throw new Exception("Custom window boundary");
     }
     custom.settings.editFrom = "22:00"; custom.settings.editUntil = "06:00";
     for (int m = 0; m < 1440; m++) {
-      long at = (long)(d.AddMinutes(m).ToUniversalTime() - epoch).TotalMilliseconds;
+      long at = (long)(day.AddMinutes(m).ToUniversalTime() - epoch).TotalMilliseconds;
       bool editable = m >= 22 * 60 || m < 6 * 60;
       if ((Policy.Active(custom, at) == null) != editable) throw new Exception("Cross midnight boundary");
     }
@@ -303,7 +303,7 @@ static class Native {
     // A single quote in the name is doubled for WQL. The path must match exactly, ignoring case.
     // Processes with "--type=" on the command line are ignored, so helper child processes do not
     // count as the app running.
-    using (ManagementObjectSearcher q = new ManagementObjectSearcher("SELECT ExecutablePath,CommandLine,SessionId FROM Win32_Process WHERE Name='" + Path.GetFileName(exe).Replace("'", "''") + "'")) foreach (ManagementObject p in q.Get()) using (p) if (Convert.ToInt32(p["SessionId"]) == session && string.Equals(Convert.ToString(p["ExecutablePath"]), exe, StringComparison.OrdinalIgnoreCase) && !Convert.ToString(p["CommandLine"]).Contains("--type=")) return true;
+    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT ExecutablePath,CommandLine,SessionId FROM Win32_Process WHERE Name='" + Path.GetFileName(exe).Replace("'", "''") + "'")) foreach (ManagementObject process in searcher.Get()) using (process) if (Convert.ToInt32(process["SessionId"]) == session && string.Equals(Convert.ToString(process["ExecutablePath"]), exe, StringComparison.OrdinalIgnoreCase) && !Convert.ToString(process["CommandLine"]).Contains("--type=")) return true;
     return false;
   }
   public static void Launch(string exe, int session, string arguments) {
@@ -360,14 +360,14 @@ public static class ServiceRecovery {
       // The check runs only when the caller is the user the service was installed for.
       if (Convert.ToString(manifest["sid"]) != WindowsIdentity.GetCurrent().User.Value) throw new Exception("保护服务绑定了其他用户");
       if (Maintenance(root)) { Console.WriteLine("maintenance"); return 0; }
-      using (System.ServiceProcess.ServiceController c = new System.ServiceProcess.ServiceController("TorreRex")) {
-        System.ServiceProcess.ServiceControllerStatus s;
-        try { s = c.Status; }
+      using (ServiceController controller = new ServiceController("TorreRex")) {
+        ServiceControllerStatus status;
+        try { status = controller.Status; }
         catch (InvalidOperationException e) { var win = e.InnerException as Win32Exception; if (win != null && win.NativeErrorCode == 1060) { Console.WriteLine("missing"); return 0; } throw; }
         // Maintenance is checked again just before starting, so a token written after the first
         // check is still honored.
-        if (s == System.ServiceProcess.ServiceControllerStatus.Stopped) { if (Maintenance(root)) { Console.WriteLine("maintenance"); return 0; } c.Start(); Console.WriteLine("starting"); }
-        else Console.WriteLine(s == System.ServiceProcess.ServiceControllerStatus.Running ? "running" : "pending");
+        if (status == ServiceControllerStatus.Stopped) { if (Maintenance(root)) { Console.WriteLine("maintenance"); return 0; } controller.Start(); Console.WriteLine("starting"); }
+        else Console.WriteLine(status == ServiceControllerStatus.Running ? "running" : "pending");
       }
       return 0;
     } catch (Exception e) { Console.Error.WriteLine(e.Message); return 1; }
