@@ -28,7 +28,7 @@ public static class Policy{public static Window Active(Plan p,long now){if(p==nu
 /// </summary>
 static int Minute(string text){if(text==null||!Regex.IsMatch(text,"^([01]\\d|2[0-3]):[0-5]\\d$"))throw new Exception("Invalid edit window");TimeSpan t;if(!TimeSpan.TryParse(text,out t))throw new Exception("Invalid edit window");return (int)t.TotalMinutes;}public static bool Safe(Settings a,Settings b){return !a.enabled||(b.enabled&&(b.scope=="always"||a.scope==b.scope&&(a.scope!="custom"||a.editFrom==b.editFrom&&a.editUntil==b.editUntil))&&(a.scope!="always"||b.scope=="always")&&(b.scope=="always"||b.leadMinutes>=a.leadMinutes)&&b.changeDelayMinutes>=a.changeDelayMinutes&&(!a.startupShield||b.startupShield));}public static bool NeedsRecovery(Plan p,long now,bool running,long lastAttempt){return Active(p,now)!=null&&!running&&!(now-lastAttempt<5000);}
 public static void Validate(Plan p,long now){if(p==null||p.settings==null||p.windows==null||p.windows.Length>5000||p.settings.leadMinutes<1||p.settings.leadMinutes>1440||p.settings.changeDelayMinutes<1||p.settings.changeDelayMinutes>1440)throw new Exception("Invalid protection plan");if(p.settings.scope!="scheduled"&&p.settings.scope!="always"&&p.settings.scope!="custom")throw new Exception("Invalid protection scope");var ef=Minute(p.settings.editFrom);var eu=Minute(p.settings.editUntil);if(p.settings.scope=="custom"&&ef==eu)throw new Exception("Invalid edit window");foreach(var w in p.windows)
-if(w.protect>w.start||w.start>w.end||w.end>=w.wake||w.wake-w.start>24*60*60*1000L||w.start-w.protect!=(long)p.settings.leadMinutes*60000L)throw new Exception("Invalid window");
+if(w.protect>w.start||w.start>w.end||w.end>=w.wake||w.wake-w.start>24*60*60*1000L||w.start-w.protect!=p.settings.leadMinutes*60000L)throw new Exception("Invalid window");
 // An enabled plan needs a night config and must expire within the next 372 days.
 if(p.settings.enabled&&(p.nightConfig==null||p.validUntil<=now||p.validUntil>now+372L*86400000L))throw new Exception("Expired/invalid plan");
 }
@@ -48,7 +48,7 @@ s.recoveredFromBackup=false;s.current=p;s.accepted=fingerprint;if(s.pending!=nul
 if(s.pending!=null)throw new Exception("A protection change is already pending");
 // A loosening change is deferred by the current delay, not the new one; with changeDelayMinutes 60
 // it applies one hour after submission, through Tick.
-if(!Policy.Safe(s.current.settings,p.settings)){s.pending=new Pending{value=p,at=now+(long)s.current.settings.changeDelayMinutes*60000L,fingerprint=fingerprint};return;}
+if(!Policy.Safe(s.current.settings,p.settings)){s.pending=new Pending{value=p,at=now+s.current.settings.changeDelayMinutes*60000L,fingerprint=fingerprint};return;}
 s.recoveredFromBackup=false;
 if(p.manual)s.autoEnable=false;
 s.current=p;s.pending=null;s.accepted=fingerprint;}public static void Tick(State s,long now){if(s.pending!=null&&s.pending.at<=now){s.current=s.pending.value;s.accepted=s.pending.fingerprint;s.pending=null;}}

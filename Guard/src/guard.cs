@@ -92,8 +92,7 @@ public class GuardService : ServiceBase {
       try {
         string request = Path.Combine(manifest.profile, "guard-request.json");
         if (File.Exists(request)) {
-          FileInfo f = new FileInfo(request);
-          if (f.Length > 4 * 1024 * 1024) throw new Exception("Plan too large");
+          if (new FileInfo(request).Length > 4 * 1024 * 1024) throw new Exception("Plan too large");
           string bytes = File.ReadAllText(request);
           using (var sha = SHA256.Create()) bytesHash = Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(bytes)));
           // The raw file bytes are hashed, not the parsed plan, so any edit counts as a new
@@ -341,7 +340,7 @@ public static class ServiceRecovery {
     if (!Directory.Exists(root)) return false;
     foreach (string file in Directory.GetFiles(root, "maintenance-*.json")) {
       try {
-        var token = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
+        var token = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
         long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), until = Convert.ToInt64(token["until"]);
         // A token counts only if it expires within the next ten minutes. An expired token is
         // ignored, and so is one set further ahead than that, so the suppression stays
@@ -356,7 +355,7 @@ public static class ServiceRecovery {
   public static int EnsureRunning() {
     try {
       string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TorreRex");
-      var manifest = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(root, "manifest.json")));
+      var manifest = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(root, "manifest.json")));
       // The check runs only when the caller is the user the service was installed for.
       if (Convert.ToString(manifest["sid"]) != WindowsIdentity.GetCurrent().User.Value) throw new Exception("保护服务绑定了其他用户");
       if (Maintenance(root)) { Console.WriteLine("maintenance"); return 0; }
