@@ -156,13 +156,13 @@ public class GuardService : ServiceBase {
       return false;
     }
     JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = 64 * 1024 * 1024 };
-    Dictionary<string, object> root = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(authorityFile));
-    Dictionary<string, object> care = root["care"] as Dictionary<string, object>;
+    Dictionary<string, object> document = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(authorityFile));
+    Dictionary<string, object> care = document["care"] as Dictionary<string, object>;
     if (care == null) throw new Exception("Protection data unavailable");
-    object v;
+    object strictNight;
     // A missing or null strictNight means no strict plan, so uninstall is not blocked by it.
-    if (!care.TryGetValue("strictNight", out v) || v == null) return false;
-    Dictionary<string, object> plan = v as Dictionary<string, object>;
+    if (!care.TryGetValue("strictNight", out strictNight) || strictNight == null) return false;
+    Dictionary<string, object> plan = strictNight as Dictionary<string, object>;
     if (plan == null) throw new Exception("Strict protection data invalid");
     // Strict mode blocks only while it has not ended (endedAt missing or 0) and its until time is
     // still in the future.
